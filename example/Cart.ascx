@@ -1,0 +1,2 @@
+<%@ Control Language="C#" Inherits="Shop.Cart" %>
+<div>Cart</div>
