@@ -39,7 +39,7 @@ namespace Melreza.WebStore.Extensions.Package
 
         public void AddContent(string relativePath, Stream stream)
         {
-            _entries.Add(new KeyValuePair<string, Stream>("content/" + relativePath.Replace('\\', '/').TrimStart('/'), stream));
+            _entries.Add(new KeyValuePair<string, Stream>("content/" + relativePath.Replace('\\', '/'), stream));
         }
 
         /// <summary>
