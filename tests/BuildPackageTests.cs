@@ -36,7 +36,7 @@ namespace Melreza.WebStore.Extensibility.MsBuild.Tasks.Tests
                 PackageName = new TaskItem("Shop"),
                 DestinationFolder = new TaskItem(_folder),
                 MSBuildProjectFullPath = new TaskItem(Path.Combine(_folder, "Shop.csproj")),
-                IsPlatformExtension = isPlatformExtension == null ? null : new TaskItem(isPlatformExtension)
+                IsPlatformExtension = new TaskItem(isPlatformExtension)
             };
         }
 
