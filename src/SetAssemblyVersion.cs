@@ -80,7 +80,7 @@ namespace Melreza.WebStore.Extensibility.MsBuild.Tasks
                     return;
                 }
 
-                var content2 = versionRegex.Replace(content,
+                var newContent = versionRegex.Replace(content,
                                                                   m =>
                                                                   {
                                                                       string newVersion = null;
@@ -108,7 +108,7 @@ namespace Melreza.WebStore.Extensibility.MsBuild.Tasks
                     // Read-only is cleared so the write can succeed, and the old attributes are
                     // set back afterwards.
                     fileInfo.Attributes = FileAttributes.Normal;
-                    File.WriteAllText(fileName, content2);
+                    File.WriteAllText(fileName, newContent);
                 }
                 finally
                 {
