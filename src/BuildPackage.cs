@@ -110,7 +110,7 @@ namespace Melreza.WebStore.Extensibility.MsBuild.Tasks
                 var predefinedAssemblies = MelrezaReferences.AllReferences;
                 // References whose file name, without extension and ignoring case, matches a
                 // predefined platform reference are left out of the package.
-                foreach (var item in ReferenceAssemblies.Where(o => !predefinedAssemblies.Any((r => r.ReferenceName.Equals(Path.GetFileNameWithoutExtension(o.ItemSpec), StringComparison.OrdinalIgnoreCase))))
+                foreach (var item in ReferenceAssemblies.Where(o => !predefinedAssemblies.Any(r => r.ReferenceName.Equals(Path.GetFileNameWithoutExtension(o.ItemSpec), StringComparison.OrdinalIgnoreCase)))
                 )
                 {
                     builder.AddReferenceAssemblies(File.OpenRead(item.ItemSpec));
@@ -232,7 +232,7 @@ namespace Melreza.WebStore.Extensibility.MsBuild.Tasks
                     {
                         continue;
                     }
-                    var attributes = flavorNode.Attributes.Cast<XmlAttribute>().Where((a => a.Name == "GUID"));
+                    var attributes = flavorNode.Attributes.Cast<XmlAttribute>().Where(a => a.Name == "GUID");
                     var guidAttribute = attributes.FirstOrDefault();
                     if (guidAttribute == null)
                     {
